@@ -1,0 +1,7 @@
+namespace evbeTia
+{
+    /// <summary>
+    /// Callback type that takes no arguments and returns nothing.
+    /// </summary>
+    internal delegate void CloseDelegate();
+}
