@@ -527,8 +527,8 @@ namespace OSUtilityLibraries
         /// <summary>
         /// Sets AdrID and DubCount from a duplicate lookup chosen by DubCheck. Mode 2 goes through
         /// the duplicates plugin, mode 3 builds an XPO LIKE query from the mappings flagged
-        /// F_cobraDub, and mode 0 assembles a DUPIDENT value. Whenever no lookup decides, the
-        /// result is AdrID 0 with "keine Dublette".
+        /// F_cobraDub, and mode 0 looks up the assembled DUPIDENT value through the same XPO
+        /// query. Whenever no lookup decides, the result is AdrID 0 with "keine Dublette".
         /// </summary>
         public void FillDubCount(OSSettings osSettings, int DubCheck)
         {
@@ -702,7 +702,7 @@ namespace OSUtilityLibraries
                 }
                 return;
             }
-            else if (DubCheck == 3)
+            else if (DubCheck == 3 || DubCheck == 0)
             {
                 //For more informtion on filter criteria check https://docs.devexpress.com/XPO/2638/component-store/filter-sort-and-aggregate-data/criteria-language-syntax
                 if (dupCheckKriterium != "")
@@ -902,12 +902,7 @@ namespace OSUtilityLibraries
 
                     for (int i = 0; i < this.PersCount; i++)
                     {
-                        // A person without a position keeps the previous person's position,
-                        // because PersPositions is only overwritten when a value is present.
-                        if (this.Person[i].Position != null)
-                        {
-                            this.PersPositions = this.Person[i].Position;
-                        }
+                        this.PersPositions = this.Person[i].Position;
 
                         // Each person is linked to the company through MAINID and is marked as a
                         // sub-record with MAINSUBMARK "N".

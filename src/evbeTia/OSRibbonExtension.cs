@@ -83,6 +83,10 @@ namespace evbeTia
                 , LicDat    = "OptiServer.lic"
                 , LogDat    = "OptiServer.log"
             };
+            // OPTISERVER_HOST points the plug-in at another service, such as one on this machine.
+            string host = Environment.GetEnvironmentVariable("OPTISERVER_HOST");
+            if (!String.IsNullOrEmpty(host))
+                OSLib.HttpHost = OSLib.ApiHost = host;
             // The major version decides whether the blocked-list comparison is offered (19 and
             // up).
             ICobraSystemInfo sys = CobraMain.Container.ResolveType<ICobraSystemInfo>();
@@ -218,7 +222,7 @@ namespace evbeTia
                     {
                         return "-2";
                     }
-                    JWT j = OSLib.GetJWTInfo(payloadJson);
+                    JWTInfo j = OSLib.GetJWTInfo(payloadJson);
                     return j.ExternalID;
                 }
                 else
