@@ -166,10 +166,9 @@ namespace evbeTia
             // The log is opened in append mode in the current user's directory, next to that
             // user's licence file.
             sw_log = new System.IO.StreamWriter(s.UserDirctory+u.CurrentUser.Shortname+"\\"+OSLib.LogDat, true);
-            GetOSActivation();
             // A stored token is verified at start-up. An invalid one is removed from the licence
             // file right away.
-            if (OSLib.ApiToken != "")
+            if (GetOSActivation().Count > 1)
             {
                 CheckUserInfo();
             }
