@@ -44,18 +44,88 @@ namespace evbeTia.Tests
         }
 
         public readonly string Data;
-        public readonly HostWindow Window;
-        public readonly OSRibbonExtension Plugin;
+        public HostWindow Window { get; private set; }
+        public OSRibbonExtension Plugin { get; private set; }
         public readonly List<string> Messages = new List<string>();
 
+        /// <summary>Starts the host on the data folder (a new one when null); messages while loading are kept.</summary>
         public Desk(int version = 19, string data = null)
         {
             Data = data ?? Path.Combine(Path.GetTempPath(), "evbeTia-" + Guid.NewGuid().ToString("N"));
             Environment.SetEnvironmentVariable("HOST_VERSION", version.ToString());
-            Window = HostProgram.Start(Data);
-            Plugin = (OSRibbonExtension)HostProgram.LoadModules(new AssemblyCatalog(typeof(OSRibbonExtension).Assembly)).Single();
+            Answering(() =>
+            {
+                Window = HostProgram.Start(Data);
+                Plugin = (OSRibbonExtension)HostProgram.LoadModules(new AssemblyCatalog(typeof(OSRibbonExtension).Assembly)).Single();
+            });
             Window.AddRibbon(new[] { Plugin });
             Window.Show();
+        }
+
+        /// <summary>
+        /// Points the plug-in at another portal until disposed: one with another secret, which refuses
+        /// the first one's connector keys, and that offers version 9.0.
+        /// </summary>
+        public static IDisposable OtherPortal()
+        {
+            TcpListener free = new TcpListener(IPAddress.Loopback, 0);
+            free.Start();
+            int port = ((IPEndPoint)free.LocalEndpoint).Port;
+            free.Stop();
+            string file = Path.GetTempFileName();
+            File.WriteAllText(file, File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "portal.json"))
+                .Replace("\"secret\": \"", "\"secret\": \"other-").Replace("\"version\": \"1.0.0.0\"", "\"version\": \"9.0.0.0\""));
+            PortalServer other = new PortalServer(file);
+            other.Start(port);
+            Environment.SetEnvironmentVariable("OPTISERVER_HOST", "http://127.0.0.1:" + port);
+            return new Restore(() => { other.Stop(); Environment.SetEnvironmentVariable("OPTISERVER_HOST", Portal); });
+        }
+
+        sealed class Restore : IDisposable
+        {
+            readonly Action restore;
+            public Restore(Action restore) { this.restore = restore; }
+            public void Dispose() { restore(); }
+        }
+
+        /// <summary>Rows of the host's database.</summary>
+        public System.Data.DataTable Select(string sql)
+        {
+            return ((Cobra.Common.HostDatabase)Cobra.Common.CobraMain.Container.ResolveType<Cobra.Common.Database.Interfaces.IDatabaseSchema>()).Select(sql);
+        }
+
+        /// <summary>Saves the import settings: the service's fields onto the host's, as the user maps them.</summary>
+        public static void Map(bool withPersons, int dubCheck, params string[] flagged)
+        {
+            Dictionary<string, string> target = new Dictionary<string, string>
+            {
+                ["ID"] = "OSID", ["CompanyName1"] = "COMPANY1", ["CompanyName2"] = "COMPANY2", ["ZipCode"] = "ZIP", ["City"] = "CITY",
+                ["Street"] = "STREET", ["HouseNo"] = "STREET", ["LandlineNo"] = "PHONE", ["Email"] = "EMAIL", ["BrancheText"] = "BRANCH",
+                ["FoundationDate"] = "FOUNDED", ["PersGender"] = "SALUTATION", ["PersTitle"] = "TITLE", ["PersFirstname"] = "FIRSTNAME0",
+                ["PersLastname"] = "LASTNAME0", ["PersPositions"] = "POSITION"
+            };
+            FormOSDataImport.OSSettings settings = FormOSDataImport.OSSettings.Load();
+            foreach (FormOSDataImport.OSImpMappingData m in settings.Mapping)
+            {
+                m.F_cobraLog = target.ContainsKey(m.F_OSLog) ? target[m.F_OSLog] : null;
+                m.F_cobraDub = flagged.Contains(m.F_OSLog);
+            }
+            settings.SourceLogical = "SOURCE";
+            settings.Source = "OptiServer";
+            settings.Keyword = "Messe";
+            settings.withPersons = withPersons;
+            settings.DubCheck = dubCheck;
+            settings.Save();
+        }
+
+        /// <summary>Opens the import window and loads the preselected export's companies.</summary>
+        public FormOSDataImport OpenImport()
+        {
+            Click("OSImport");
+            FormOSDataImport form = Plugin.cOSDataImport;
+            Application.DoEvents();
+            Find<Button>(form, "btnLoad").PerformClick();
+            return form;
         }
 
         public string Licence { get { return Path.Combine(Data, "Users", "ADMIN", "OptiServer.lic"); } }
@@ -120,6 +190,13 @@ namespace evbeTia.Tests
             Click("RegCommand", Type("tbKey", key, "OK"));
         }
 
+        /// <summary>Registers the company key and personalises the access to its user.</summary>
+        public void SignIn()
+        {
+            Register();
+            Personalise(ConnectorKey("u-101"), Press("OK"));
+        }
+
         /// <summary>The connector key the portal's sign-in page gives the user.</summary>
         public static string ConnectorKey(string user)
         {
@@ -136,10 +213,12 @@ namespace evbeTia.Tests
             Click("ActCommand", answers);
         }
 
+        /// <summary>Ends the host: the plug-in's windows, and its log file, which it holds open while it runs.</summary>
         public void Dispose()
         {
             Plugin.cOSDataImport?.Close();
             Window.Close();
+            ((StreamWriter)typeof(OSRibbonExtension).GetField("sw_log", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Plugin)).Dispose();
         }
     }
 }

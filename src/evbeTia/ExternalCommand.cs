@@ -118,7 +118,7 @@ namespace evbeTia
             get { return _visible; }
             set
             {
-                _visible = _optireg;
+                _visible = value;
                 OnPropertyChanged("Visible");
             }
         }

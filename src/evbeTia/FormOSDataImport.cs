@@ -99,6 +99,7 @@ namespace evbeTia
         List<OSExports> exports = new List<OSExports>();
         List<OSCompSimpleData> oscomp = new List<OSCompSimpleData>();
         OSSettings settings;
+        List<OSImpMappingData> rows;
         List<DatabaseField> cobraFields;
 
         public OptiServerLib OSLib { get; set; }
@@ -161,9 +162,10 @@ namespace evbeTia
             cobraFields = CobraMain.Container.ResolveType<IDatabaseSchema>().GetFields("ADDRESSES").ToList();
             List<string> names = new[] { "" }.Concat(cobraFields.Select(f => f.LogicalName)).ToList();
             ((DataGridViewComboBoxColumn)gridMap.Columns["F_cobraLog"]).DataSource = names;
-            foreach (OSImpMappingData m in settings.Mapping.Where(m => !names.Contains(m.F_cobraLog ?? "")))
+            rows = settings.Mapping;
+            foreach (OSImpMappingData m in rows.Where(m => !names.Contains(m.F_cobraLog ?? "")))
                 m.F_cobraLog = "";
-            gridMap.DataSource = settings.Mapping;
+            gridMap.DataSource = rows;
             cbSourceField.Items.AddRange(names.ToArray());
             cbSourceField.SelectedItem = names.Contains(settings.SourceLogical ?? "") ? settings.SourceLogical ?? "" : "";
             tbSource.Text = settings.Source;
@@ -179,15 +181,15 @@ namespace evbeTia
                 cbExport.SelectedIndex = Math.Max(0, exports.FindIndex(x => x.ID == ExportID));
         }
 
-        /// <summary>The settings as the window shows them, each target field's length looked up.</summary>
+        /// <summary>
+        /// The settings as the window shows them: the rows that have a host field, with its length.
+        /// </summary>
         OSSettings CurrentSettings()
         {
             gridMap.EndEdit();
+            settings.Mapping = rows.Where(m => !String.IsNullOrEmpty(m.F_cobraLog)).ToList();
             foreach (OSImpMappingData m in settings.Mapping)
-            {
-                m.F_cobraLog = String.IsNullOrEmpty(m.F_cobraLog) ? null : m.F_cobraLog;
                 m.F_cobraLogLen = cobraFields.Where(f => f.LogicalName == m.F_cobraLog).Select(f => f.Length).FirstOrDefault();
-            }
             settings.SourceLogical = (string)cbSourceField.SelectedItem;
             settings.Source = tbSource.Text;
             settings.Keyword = tbKeyword.Text;
