@@ -154,10 +154,9 @@ namespace evbeTia.Tests
                         FieldInfo text = f.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance);
                         if (text != null)
                             Messages.Add((string)text.GetValue(f));
-                        if (queue.Count > 0)
-                            queue.Dequeue()(f);
-                        else
-                            f.Close();
+                        // Answered from the dialog's own loop, so a dialog the answer opens is seen too.
+                        Action<Form> answer = queue.Count > 0 ? queue.Dequeue() : (x => x.Close());
+                        f.BeginInvoke(new Action(() => answer(f)));
                     }
                 };
                 timer.Start();
