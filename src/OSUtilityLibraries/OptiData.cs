@@ -702,7 +702,7 @@ namespace OSUtilityLibraries
                 }
                 return;
             }
-            else if (DubCheck == 3 || DubCheck == 0)
+            else if (DubCheck == 3 || (DubCheck == 0 && dupCheckValues.Count > 0))
             {
                 //For more informtion on filter criteria check https://docs.devexpress.com/XPO/2638/component-store/filter-sort-and-aggregate-data/criteria-language-syntax
                 if (dupCheckKriterium != "")

@@ -31,6 +31,8 @@ namespace Host
         [STAThread]
         public static void Main()
         {
+            // What a plug-in's window throws is shown, as the host shows it, instead of ending the host.
+            Application.ThreadException += (s, e) => MessageBox.Show(e.Exception.Message, "Host", MessageBoxButtons.OK, MessageBoxIcon.Error);
             string data = Environment.GetEnvironmentVariable("HOST_DATA");
             HostWindow window = Start(String.IsNullOrEmpty(data) ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), ".host-standin") : data);
             window.AddRibbon(LoadModules(new DirectoryCatalog(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Module", "Extension", "AddIns"))));
