@@ -30,17 +30,23 @@ namespace evbeTia.Tests
 
         static Desk()
         {
-            TcpListener free = new TcpListener(IPAddress.Loopback, 0);
-            free.Start();
-            int port = ((IPEndPoint)free.LocalEndpoint).Port;
-            free.Stop();
-            new PortalServer(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "portal.json")).Start(port);
-            Portal = "http://127.0.0.1:" + port;
+            Portal = Start(new PortalServer(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "portal.json")));
             Environment.SetEnvironmentVariable("OPTISERVER_HOST", Portal);
             // The help viewer the plug-in starts only notes what it was asked to show.
             File.WriteAllText(HelpLog + ".sh", "#!/bin/sh\necho \"$@\" >> '" + HelpLog + "'\n");
             Process.Start("chmod", "+x '" + HelpLog + ".sh'").WaitForExit();
             Environment.SetEnvironmentVariable("MONO_HELP_VIEWER", HelpLog + ".sh");
+        }
+
+        /// <summary>Starts the portal on a free port of this machine; its address.</summary>
+        static string Start(PortalServer portal)
+        {
+            TcpListener free = new TcpListener(IPAddress.Loopback, 0);
+            free.Start();
+            int port = ((IPEndPoint)free.LocalEndpoint).Port;
+            free.Stop();
+            portal.Start(port);
+            return "http://127.0.0.1:" + port;
         }
 
         public readonly string Data;
@@ -68,16 +74,11 @@ namespace evbeTia.Tests
         /// </summary>
         public static IDisposable OtherPortal()
         {
-            TcpListener free = new TcpListener(IPAddress.Loopback, 0);
-            free.Start();
-            int port = ((IPEndPoint)free.LocalEndpoint).Port;
-            free.Stop();
             string file = Path.GetTempFileName();
             File.WriteAllText(file, File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "portal.json"))
                 .Replace("\"secret\": \"", "\"secret\": \"other-").Replace("\"version\": \"1.0.0.0\"", "\"version\": \"9.0.0.0\""));
             PortalServer other = new PortalServer(file);
-            other.Start(port);
-            Environment.SetEnvironmentVariable("OPTISERVER_HOST", "http://127.0.0.1:" + port);
+            Environment.SetEnvironmentVariable("OPTISERVER_HOST", Start(other));
             return new Restore(() => { other.Stop(); Environment.SetEnvironmentVariable("OPTISERVER_HOST", Portal); });
         }
 
@@ -89,9 +90,9 @@ namespace evbeTia.Tests
         }
 
         /// <summary>Rows of the host's database.</summary>
-        public System.Data.DataTable Select(string sql)
+        public System.Data.DataTable Query(string sql)
         {
-            return ((Cobra.Common.HostDatabase)Cobra.Common.CobraMain.Container.ResolveType<Cobra.Common.Database.Interfaces.IDatabaseSchema>()).Select(sql);
+            return ((Cobra.Common.HostDatabase)Cobra.Common.CobraMain.Container.ResolveType<Cobra.Common.Database.Interfaces.IDatabaseSchema>()).Query(sql);
         }
 
         /// <summary>Saves the import settings: the service's fields onto the host's, as the user maps them.</summary>

@@ -100,7 +100,7 @@ namespace evbeTia.Tests
                 FormOSDataImport form = desk.OpenImport();
                 desk.Answering(() => Find<Button>(form, "btnImport").PerformClick());
                 Assert.Contains("Angelegte Firmen: 1\nAngelegte Personen: 2\nDubletten: 1\nGesperrte Adressen: 1", desk.Messages.Last());
-                DataTable rows = desk.Select("SELECT a.COMPANY1, a.STREET, a.SOURCE, a.FIRSTNAME0, a.POSITION, COUNT(k.KEYWORD) FROM ADDRESSES a "
+                DataTable rows = desk.Query("SELECT a.COMPANY1, a.STREET, a.SOURCE, a.FIRSTNAME0, a.POSITION, COUNT(k.KEYWORD) FROM ADDRESSES a "
                     + "LEFT JOIN KEYWORDS k ON k.ADDRESSID = a.ID WHERE a.ID > 3 GROUP BY a.ID ORDER BY a.ID");
                 Assert.Equal(new object[] { "Havelland Anlagenbau", "Breite Str 7", "OptiServer", DBNull.Value, DBNull.Value, 1L }, rows.Rows[0].ItemArray);
                 Assert.Equal(new object[] { "Havelland Anlagenbau", "Breite Str 7", "OptiServer", "Jan", "Geschäftsführer", 1L }, rows.Rows[1].ItemArray);

@@ -69,7 +69,7 @@ namespace evbeTia.Tests
                 desk.Answering(() => Find<Button>(form, "btnImport").PerformClick());
                 // Without a duplicate check, the stored company is imported again.
                 Assert.Contains("Angelegte Firmen: 2\nAngelegte Personen: 0\nDubletten: 0", desk.Messages.Last());
-                Assert.Equal(2L, desk.Select("SELECT COUNT(*) FROM KEYWORDS WHERE KEYWORD = 'Herbst'").Rows[0][0]);
+                Assert.Equal(2L, desk.Query("SELECT COUNT(*) FROM KEYWORDS WHERE KEYWORD = 'Herbst'").Rows[0][0]);
                 form.Close();
                 form = desk.OpenImport();
                 Assert.Equal("Herbst", Find<TextBox>(form, "tbKeyword").Text);
@@ -88,7 +88,7 @@ namespace evbeTia.Tests
                 desk.Click("OSExport", f => { sperr = Find<RadioButton>(f, "rbSperr").Visible; Press("OK")(f); Press("Abbrechen")(f); }, Press("OK"));
                 Assert.False(sperr);
                 Assert.Contains("Bitte geben Sie einen Namen", desk.Messages.Last());
-                desk.Select("DELETE FROM QUERYADDRESSES");
+                desk.Query("DELETE FROM QUERYADDRESSES");
                 desk.Click("OSExport");
                 Assert.Equal("Es befinden sich aktuell keine Adressen in der Recherche!", desk.Messages.Last());
             }

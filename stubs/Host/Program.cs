@@ -112,7 +112,7 @@ namespace Host
 
         void ShowAddresses()
         {
-            grid.DataSource = database.Select("SELECT ID, MAINID, COMPANY1, SALUTATION, FIRSTNAME0, LASTNAME0, POSITION, STREET, ZIP, CITY, SOURCE, OSID FROM ADDRESSES"
+            grid.DataSource = database.Query("SELECT ID, MAINID, COMPANY1, SALUTATION, FIRSTNAME0, LASTNAME0, POSITION, STREET, ZIP, CITY, SOURCE, OSID FROM ADDRESSES"
                 + (database.QueryOn ? " WHERE ID IN (SELECT ID FROM QUERYADDRESSES)" : ""));
         }
 

@@ -117,7 +117,7 @@ namespace Cobra.Common
         /// <summary>Raised when the query is switched on, for the host window to show it.</summary>
         public event Action QueryTurnedOn;
 
-        public DataTable Select(string sql, params object[] values)
+        public DataTable Query(string sql, params object[] values)
         {
             using (SqliteConnection c = new SqliteConnection(connectionString))
             {
@@ -137,7 +137,7 @@ namespace Cobra.Common
             KeyValuePair<string, object>[] known = values.Where(v => fields.Contains(v.Key, StringComparer.OrdinalIgnoreCase)).ToArray();
             if (known.Length == 0)
                 return new DataTable();
-            return Select("SELECT " + columns + " FROM " + table + " WHERE "
+            return Query("SELECT " + columns + " FROM " + table + " WHERE "
                 + string.Join(" AND ", known.Select((v, i) => "[" + v.Key + "] = @p" + i + " COLLATE NOCASE")),
                 known.Select(v => v.Value).ToArray());
         }
@@ -145,8 +145,8 @@ namespace Cobra.Common
         // IDatabaseSchema
         public IList<DatabaseField> GetFields(string tableLogicalName)
         {
-            DataTable auto = Select("SELECT FIELDNAME, AUTOVALUE FROM AUTOVALUES WHERE TABLENAME = @p0", tableLogicalName);
-            return Select("PRAGMA table_info([" + tableLogicalName + "])").Rows.Cast<DataRow>().Select(r => new DatabaseField
+            DataTable auto = Query("SELECT FIELDNAME, AUTOVALUE FROM AUTOVALUES WHERE TABLENAME = @p0", tableLogicalName);
+            return Query("PRAGMA table_info([" + tableLogicalName + "])").Rows.Cast<DataRow>().Select(r => new DatabaseField
             {
                 LogicalName = r["name"].ToString(),
                 Length = Regex.Match(r["type"].ToString(), @"\((\d+)\)").Success ? int.Parse(Regex.Match(r["type"].ToString(), @"\((\d+)\)").Groups[1].Value) : 0,
@@ -166,7 +166,7 @@ namespace Cobra.Common
 
         public int GetQueryAddressCount()
         {
-            return Convert.ToInt32(Select("SELECT COUNT(*) FROM [" + QueryTableName + "]").Rows[0][0]);
+            return Convert.ToInt32(Query("SELECT COUNT(*) FROM [" + QueryTableName + "]").Rows[0][0]);
         }
 
         /// <summary>The count is read from the table each time, so there is nothing cached to reset.</summary>
@@ -185,7 +185,7 @@ namespace Cobra.Common
 
         public void AddKeyword(string keyword, AddressScope scope)
         {
-            Select("INSERT INTO KEYWORDS (ADDRESSID, KEYWORD, SCOPE) VALUES (@p0, @p1, @p2)", boundAddress, keyword, (int)scope);
+            Query("INSERT INTO KEYWORDS (ADDRESSID, KEYWORD, SCOPE) VALUES (@p0, @p1, @p2)", boundAddress, keyword, (int)scope);
         }
 
         // IDuplicatesController, IDuplicatesPlugin: equal values in the configured fields.
@@ -193,7 +193,7 @@ namespace Cobra.Common
 
         public Dictionary<string, List<DuplicatesFieldDefinition>> GetConfiguration()
         {
-            return Select("SELECT TABLENAME, FIELDNAME FROM DUPFIELDS").Rows.Cast<DataRow>()
+            return Query("SELECT TABLENAME, FIELDNAME FROM DUPFIELDS").Rows.Cast<DataRow>()
                 .GroupBy(r => r[0].ToString())
                 .ToDictionary(g => g.Key, g => g.Select(r => new DuplicatesFieldDefinition { TableLogicalName = g.Key, FieldLogicalName = r[1].ToString() }).ToList());
         }
@@ -216,7 +216,7 @@ namespace Cobra.Common
         {
             get
             {
-                DataTable t = Select("SELECT * FROM BLACKLIST");
+                DataTable t = Query("SELECT * FROM BLACKLIST");
                 return t.Rows.Cast<DataRow>().Select(r => t.Columns.Cast<DataColumn>().ToDictionary(c => c.ColumnName, c => r[c])).ToList();
             }
         }
