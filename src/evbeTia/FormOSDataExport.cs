@@ -49,7 +49,7 @@ namespace evbeTia
             int blocked = OSLib.CobraVersion >= 19 ? OSLib.GetAnzBlacklist() : 0;
             rbEigen.Text = "Eigenliste: die " + addresses + " Adressen der aktuellen Recherche";
             rbEigen.Enabled = rbEigen.Checked = addresses > 0;
-            rbSperr.Text = "Sperrliste: die " + blocked + " Einträge der cobra-Sperrliste";
+            rbSperr.Text = "Sperrliste: die " + blocked + " Einträge der Sperrliste des CRM";
             rbSperr.Visible = blocked > 0;
             rbSperr.Checked = addresses == 0 && blocked > 0;
         }
