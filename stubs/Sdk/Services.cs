@@ -4,7 +4,6 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
-using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
@@ -149,7 +148,7 @@ namespace Cobra.Common
             return Query("PRAGMA table_info([" + tableLogicalName + "])").Rows.Cast<DataRow>().Select(r => new DatabaseField
             {
                 LogicalName = r["name"].ToString(),
-                Length = Regex.Match(r["type"].ToString(), @"\((\d+)\)").Success ? int.Parse(Regex.Match(r["type"].ToString(), @"\((\d+)\)").Groups[1].Value) : 0,
+                Length = int.TryParse(Regex.Match(r["type"].ToString(), @"\((\d+)\)").Groups[1].Value, out int length) ? length : 0,
                 AutoValue = auto.Rows.Cast<DataRow>().Where(a => a[0].ToString() == r["name"].ToString()).Select(a => a[1].ToString()).FirstOrDefault()
             }).ToList();
         }
