@@ -24,6 +24,7 @@ namespace DevExpress.Data.Filtering
 
         public static CriteriaOperator Parse(string criteria, params object[] parameters)
         {
+            parameters = parameters ?? new object[0];
             StringBuilder sql = new StringBuilder();
             int n = 0;
             foreach (Match m in Regex.Matches(criteria, @"\s*(?:(\?)|(\w+)|(<>|<=|>=|[=<>()])|(\S))"))
@@ -40,9 +41,9 @@ namespace DevExpress.Data.Filtering
                 else
                     sql.Append(" " + m.Groups[3].Value);
             }
-            if (n != (parameters ?? new object[0]).Length)
-                throw new ArgumentException("Criteria has " + n + " placeholders for " + (parameters ?? new object[0]).Length + " values: " + criteria);
-            return new CriteriaOperator { Sql = sql.ToString(), Values = parameters ?? new object[0] };
+            if (n != parameters.Length)
+                throw new ArgumentException("Criteria has " + n + " placeholders for " + parameters.Length + " values: " + criteria);
+            return new CriteriaOperator { Sql = sql.ToString(), Values = parameters };
         }
     }
 }
