@@ -127,18 +127,23 @@ namespace evbeTia.Tests
         }
 
         [Fact]
-        public void AdvertisingRefusersRunUpToTheDatabaseStep()
+        public void AdvertisingRefusersFillTheQueryWithAllOrOnlyNewOnes()
         {
             using (Desk desk = new Desk())
             {
                 desk.SignIn();
                 Map(false, 0);
-                desk.Click("OSBlacklist");
+                string info = null;
+                Action<Form> answer(string button) => f => { info = Find<Label>(f, "lblInfo").Text; Press(button)(f); };
+                // The seed address with OSID 4711 is one of the portal's two blocks.
+                desk.Click("OSBlacklist", answer("Alle"));
                 Assert.Equal("OSID", desk.Plugin.OSLib.CobraOSID);
-                // No SQL Server runs here: after the personalisation's message, the host shows the
-                // connection's failure.
-                Assert.Equal(2, desk.Messages.Count);
-                Assert.DoesNotContain("Werbeverweigerer", desk.Messages.Last());
+                Assert.Contains("im Bestand: 1\ndavon neu seit der letzten Recherche: 1", info);
+                Assert.Equal(new[] { "1" }, desk.Query("SELECT ID FROM QUERYADDRESSES").Rows.Cast<DataRow>().Select(r => r[0].ToString()));
+                Assert.True(((Cobra.Common.HostDatabase)Cobra.Common.CobraMain.Container.ResolveType<Cobra.Common.ParkedQueries.Interfaces.IQueryInfo>()).QueryOn);
+                desk.Click("OSBlacklist", answer("Nur neue"));
+                Assert.Contains("im Bestand: 1\ndavon neu seit der letzten Recherche: 0", info);
+                Assert.Empty(desk.Query("SELECT ID FROM QUERYADDRESSES").Rows);
             }
         }
 

@@ -1,6 +1,7 @@
 // Stand-in for the CRM host program, which cannot be had here. It does the host's part and no more:
-// creates its database from host.sql, registers its services, loads every IExternalModule from
-// Module/Extension/AddIns through MEF and shows each command as a button of a plain ribbon.
+// creates its database from host.sql, starts the SQL Server stand-in on it, registers its services,
+// loads every IExternalModule from Module/Extension/AddIns through MEF and shows each command as a
+// button of a plain ribbon.
 using System;
 using System.Collections.Generic;
 using System.ComponentModel.Composition.Hosting;
@@ -40,8 +41,9 @@ namespace Host
         }
 
         /// <summary>
-        /// Opens the database in dataDir (made from host.sql the first time), registers the services
-        /// and makes the main window. HOST_VERSION sets the major version (19 when unset).
+        /// Opens the database in dataDir (made from host.sql the first time) and a SQL Server stand-in
+        /// on it, registers the services and makes the main window. HOST_VERSION sets the major
+        /// version (19 when unset).
         /// </summary>
         public static HostWindow Start(string dataDir)
         {
@@ -74,7 +76,7 @@ namespace Host
             CobraMain.Container.Register<IKeywordManager>(database);
             CobraMain.Container.Register<IDuplicatesController>(database);
             CobraMain.Container.Register<IPersonalDataController>(database);
-            CobraMain.UnitOfWorkProvider.DefaultUnitOfWork = new CobraUnitOfWork(connection);
+            CobraMain.UnitOfWorkProvider.DefaultUnitOfWork = new CobraUnitOfWork(connection) { SQLConnectionString = new SqlServer(connection).ConnectionString };
             CobraMain.CobraStatusInfo.DatabaseOpen = CobraMain.CobraStatusInfo.PbdActive = CobraMain.CobraStatusInfo.PbdBlacklistActive = true;
             HostWindow window = new HostWindow(database);
             CobraMain.MainForm = window;

@@ -43,12 +43,12 @@ namespace Cobra.Common
         public CobraUnitOfWork DefaultUnitOfWork { get; set; }
     }
 
-    /// <summary>The unit of work on the open database.</summary>
+    /// <summary>The unit of work on the open database; SQLConnectionString reaches it through SqlConnection.</summary>
     public class CobraUnitOfWork : UnitOfWork
     {
         public CobraUnitOfWork(string connectionString) : base(connectionString) { }
 
-        public string SQLConnectionString { get { return ConnectionString; } }
+        public string SQLConnectionString { get; set; }
     }
 
     public class StatusInfo
