@@ -63,7 +63,14 @@ namespace evbeTia.Tests
         {
             using (Desk desk = new Desk())
             {
-                desk.SignIn();
+                desk.Register();
+                // A licence file that cannot be written: only that is said.
+                File.Move(desk.Licence, Path.Combine(desk.Data, "System", "OptiServer.lic"));
+                Directory.CreateDirectory(desk.Licence);
+                desk.Personalise(ConnectorKey("u-101"), Press("OK"));
+                Assert.Contains("kann nicht geschrieben werden", desk.Messages.Last());
+                Directory.Delete(desk.Licence);
+                desk.Personalise(ConnectorKey("u-101"), Press("OK"));
                 Assert.Contains("jetzt auf 'Anna Berger' personalisiert", desk.Messages.Last());
                 Assert.Equal("Zugang aktiviert (Anna Berger)", desk.Button("ActCommand").Text);
                 Assert.Equal(2, File.ReadAllLines(desk.Licence).Length);
@@ -132,6 +139,9 @@ namespace evbeTia.Tests
             using (Desk desk = new Desk())
             {
                 desk.SignIn();
+                // Without the service's ID mapped the merge fails, and that is said, not that there are none.
+                desk.Click("OSBlacklist");
+                Assert.DoesNotContain(desk.Messages, m => m.Contains("keinen Werbeverweigerer"));
                 Map(false, 0);
                 string info = null;
                 Action<Form> answer(string button) => f => { info = Find<Label>(f, "lblInfo").Text; Press(button)(f); };

@@ -496,7 +496,7 @@ namespace evbeTia
             }
             else
                 MessageBox.Show("Sie haben aktuell keinen Werbeverweigerer in ihrem Bestand!", "OptiServer - Recherche Werbeverweigerer", MessageBoxButtons.OK, MessageBoxIcon.Information);
-            Cursor.Current = System.Windows.Forms.Cursors.WaitCursor;
+            Cursor.Current = System.Windows.Forms.Cursors.Default;
         }
 
         public void ExecProduktInfo()
@@ -550,10 +550,12 @@ namespace evbeTia
                 }
 
                 // Persist first, then re-read, so the ribbon state and captions come from the file
-                // just written.
+                // just written. A file that could not be written, or a user the service no longer
+                // names, leaves the access not personalised, and no success is reported.
                 SetOSActivation(0);
                 GetOSActivation();
-                MessageBox.Show("Der OptiServer-Zugang ist jetzt auf '" + OptiUserInfo.Firstname + " " + OptiUserInfo.Lastname + "' personalisiert!", "OptiServer - Firmendaten für cobra - User-Information", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
+                if (OptiUserInfo != null)
+                    MessageBox.Show("Der OptiServer-Zugang ist jetzt auf '" + OptiUserInfo.Firstname + " " + OptiUserInfo.Lastname + "' personalisiert!", "OptiServer - Firmendaten für cobra - User-Information", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
             }
             else
             {
@@ -706,8 +708,8 @@ namespace evbeTia
                         bulkCopy.WriteToServer(dtOSB);
                         // Only IDs not yet present are inserted. Existing rows keep their
                         // osc_check, which is what separates "new" from "already seen". A
-                        // duplicate ID within one server list would hit the primary key and end
-                        // the try block.
+                        // duplicate ID within one server list would hit the primary key; such an
+                        // error goes on to the caller instead of leaving the counts at zero.
                         oSB.CommandText = @"INSERT INTO [dbo].[OptiServerChange]
                                             SELECT a.* from [dbo].[OptiServerChangeTemp] a
                                             LEFT OUTER JOIN [dbo].[OptiServerChange] b on a.osc_osid = b.osc_osid
@@ -733,6 +735,7 @@ namespace evbeTia
                     catch (Exception expM)
                     {
                         string sMes = expM.Message;
+                        throw;
                     }
                 }
             }
