@@ -114,6 +114,20 @@ namespace evbeTia.Tests
                 // A person without a position gets none, not the one before.
                 Assert.Equal(new object[] { "Havelland Anlagenbau", "Breite Str 7", "OptiServer", "Eva", DBNull.Value, 1L }, rows.Rows[2].ItemArray);
             }
+            using (Desk desk = new Desk())
+            {
+                desk.SignIn();
+                Map(false, 0);
+                // A company the database refuses ends the import with its error, not with a summary.
+                desk.Query("CREATE TRIGGER refuse BEFORE INSERT ON ADDRESSES BEGIN SELECT RAISE(ABORT, 'abgelehnt'); END");
+                FormOSDataImport form = desk.OpenImport();
+                Assert.Contains("abgelehnt", Assert.ThrowsAny<Exception>(() => desk.Answering(() => Find<Button>(form, "btnImport").PerformClick())).Message);
+                Assert.DoesNotContain(desk.Messages, m => m.Contains("abgeschlossen"));
+                // Once the database takes it, the next import stores the company once.
+                desk.Query("DROP TRIGGER refuse");
+                desk.Answering(() => Find<Button>(form, "btnImport").PerformClick());
+                Assert.Equal(1L, desk.Query("SELECT COUNT(*) FROM ADDRESSES WHERE COMPANY1 = 'Havelland Anlagenbau'").Rows[0][0]);
+            }
         }
 
         [Fact]

@@ -641,6 +641,7 @@ namespace OSUtilityLibraries
                                 if (mapping.F_OSLog == "ID")
                                 {
                                     dupCheckValues.Add(val);
+                                    if (dupCheckKriterium != "") dupCheckKriterium += "AND ";
                                     dupCheckKriterium = dupCheckKriterium + mapping.F_cobraLog + " = ? ";
                                 }
                                 else
@@ -876,7 +877,9 @@ namespace OSUtilityLibraries
                 }
 
                 // The company is committed first so that company.ID exists before it is used for
-                // the keyword and as MAINID of the persons.
+                // the keyword and as MAINID of the persons. A failed commit drops the company from
+                // the unit of work, so no later commit stores it, and goes on to the caller, so no
+                // person is created for a company that was not stored.
                 try
                 {
                     uw.CommitChanges();
@@ -893,6 +896,8 @@ namespace OSUtilityLibraries
                 catch (Exception e)
                 {
                     string error = e.Message;
+                    uw.RollbackTransaction();
+                    throw;
                 }
 
                 //If init person with company

@@ -104,6 +104,9 @@ namespace DevExpress.Xpo
             changed.Clear();
         }
 
+        /// <summary>Drops the changes not yet committed.</summary>
+        public virtual void RollbackTransaction() { changed.Clear(); }
+
         public SelectedData ExecuteQuery(string sql)
         {
             using (SqliteConnection c = Connect())
