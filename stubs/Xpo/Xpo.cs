@@ -1,7 +1,7 @@
 // Stand-in for the XPO data layer (DevExpress.Xpo, DevExpress.Data.Filtering), which NuGet does not
 // serve. Only the members the plug-in calls: sessions that insert new and update changed persistent
-// objects, collections loaded by criteria, and plain queries, all on a SQLite database through
-// Mono.Data.Sqlite, with every value passed as a parameter.
+// objects or drop those changes, collections loaded by criteria, and plain queries, all on a SQLite
+// database through Mono.Data.Sqlite, with every value passed as a parameter.
 using System;
 using System.Collections.Generic;
 using System.Data;
