@@ -100,64 +100,64 @@ namespace evbeTia
                 null,
                 null,
                 Properties.Resources.os_unregister32,
-                new Action(this.ExecOptiReg));
+                this.ExecOptiReg);
             this.ActCommand = new ExternalCommand(
                 "ActCommand",
                 "OptiServer ist aktiviert",
                 null,
                 null,
                 Properties.Resources.os_register32,
-                new Action(this.ExecOptiUser));
+                this.ExecOptiUser);
             this.OSCommand = new ExternalCommand(
                 "OSCommand",
                 "Firmendaten selektieren",
                 "Startet den OptiServer - Firmendaten für cobra",
                 null,
                 Properties.Resources.os_select32,
-                new Action(this.ExecOptiFind));
+                this.ExecOptiFind);
             this.OSImport = new ExternalCommand(
                 "OSImport",
                 "Firmendaten importieren",
                 "Startet den Import-Assistenten",
                 null,
                 Properties.Resources.os_download32,
-                new Action(this.ExecDataImport));
+                this.ExecDataImport);
             this.OSExport = new ExternalCommand(
                 "OSExport",
                 OSLib.CobraVersion >= 19 ? "Eigenliste/Sperrliste abgleichen" : "Eigenliste abgleichen",
                 OSLib.CobraVersion >= 19 ? "Startet den Eigenlisten/Sperrlisten-Abgleich" : "Startet den Eigenlisten-Abgleich",
                 null,
                 Properties.Resources.os_upload32,
-                new Action(this.ExecDataCompare));
+                this.ExecDataCompare);
             this.OSBlacklist = new ExternalCommand(
                 "OSBlacklist",
                 "OptiServer Werbeverweigerer",
                 "OptiServer-Werbeverweigerer in cobra recherchieren",
                 null,
                 Properties.Resources.stornieren32,
-                new Action(this.ExecBlacklist));
+                this.ExecBlacklist);
             this.OSProdInfo = new ExternalCommand(
                 "OSProdInfo",
                 "Produktinfo",
                 "Produktinformation zum OptiServer - Firmendaten für cobra",
                 null,
                 Properties.Resources.info32,
-                new Action(this.ExecProduktInfo));
+                this.ExecProduktInfo);
             this.OSProdHelp = new ExternalCommand(
                 "OSProdHelp",
                 "Hilfe",
                 "Hilfe OptiServer - Firmendaten für cobra",
                 null,
                 Properties.Resources.help32,
-                new Action(this.ExecProduktHelp));
-            this.OSGroup1.Commands.Add((IExternalCommand)this.RegCommand);
-            this.OSGroup1.Commands.Add((IExternalCommand)this.ActCommand);
-            this.OSGroup1.Commands.Add((IExternalCommand)this.OSCommand);
-            this.OSGroup1.Commands.Add((IExternalCommand)this.OSImport);
-            this.OSGroup1.Commands.Add((IExternalCommand)this.OSExport);
-            this.OSGroup1.Commands.Add((IExternalCommand)this.OSBlacklist);
-            this.OSGroup2.Commands.Add((IExternalCommand)this.OSProdInfo);
-            this.OSGroup2.Commands.Add((IExternalCommand)this.OSProdHelp);
+                this.ExecProduktHelp);
+            this.OSGroup1.Commands.Add(this.RegCommand);
+            this.OSGroup1.Commands.Add(this.ActCommand);
+            this.OSGroup1.Commands.Add(this.OSCommand);
+            this.OSGroup1.Commands.Add(this.OSImport);
+            this.OSGroup1.Commands.Add(this.OSExport);
+            this.OSGroup1.Commands.Add(this.OSBlacklist);
+            this.OSGroup2.Commands.Add(this.OSProdInfo);
+            this.OSGroup2.Commands.Add(this.OSProdHelp);
             this.tab.Groups.Add(this.OSGroup1);
             this.tab.Groups.Add(this.OSGroup2);
             this.Tabs = new List<RibbonTab>() { this.tab };
