@@ -737,10 +737,6 @@ namespace OSUtilityLibraries
         /// </summary>
         public bool IsAddressBlackListed(OSSettings osSettings)
         {
-            UnitOfWork uw = CobraMain.UnitOfWorkProvider.DefaultUnitOfWork;
-
-            List<string> dupCheckValues = new List<string>();
-
             string HouseNo = "";
 
             string val;
@@ -893,9 +889,8 @@ namespace OSUtilityLibraries
                         keywordManager.AddKeyword(Keyword, Cobra.Common.Database.BusinessObjects.Data.AddressScope.CompanyLandline);
                     }
                 }
-                catch (Exception e)
+                catch (Exception)
                 {
-                    string error = e.Message;
                     uw.RollbackTransaction();
                     throw;
                 }

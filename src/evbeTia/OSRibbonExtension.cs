@@ -221,8 +221,7 @@ namespace evbeTia
                     {
                         return "-2";
                     }
-                    JWTInfo j = OSLib.GetJWTInfo(payloadJson);
-                    return j.ExternalID;
+                    return OSLib.GetJWTInfo(payloadJson).ExternalID;
                 }
                 else
                 {
@@ -271,7 +270,6 @@ namespace evbeTia
         {
             ISettings s = CobraMain.Container.ResolveType<ISettings>();
             IUserManagement u = CobraMain.Container.ResolveType<IUserManagement>();
-            string cobraroot = s.SystemDirectory;
             string userroot = s.UserDirctory +  u.CurrentUser.Shortname;
             try
             {
@@ -314,7 +312,7 @@ namespace evbeTia
                 }
                 srInfo.Close();
             }
-            catch (Exception ex) { string sMess = ex.Message; }
+            catch (Exception) { }
 
             // State is cleared before it is rebuilt, so a shortened or missing file can never
             // leave a stale key, token or user behind.
@@ -471,9 +469,8 @@ namespace evbeTia
                                 TruncADRESSES.CommandText = "update dbo.OptiServerChange set osc_check = 1";
                                 TruncADRESSES.ExecuteNonQuery();
                             }
-                            catch (Exception ex)
+                            catch (Exception)
                             {
-                                string s = ex.Message;
                                 MessageBox.Show("Fehler bei der Recherche der Werbeverweigerer!", "", MessageBoxButtons.OK, MessageBoxIcon.Error);
                             }
                         }
@@ -483,9 +480,8 @@ namespace evbeTia
                     // shows whatever the table now holds.
                     try
                     {
-                        IQueryInfo cInfo1 = CobraMain.Container.ResolveType<IQueryInfo>();
-                        cInfo1.QueryManager.ResetCount();
-                        cInfo1.QueryManager.TurnQueryOn(QueryViewFlags.Addresses);
+                        cInfo.QueryManager.ResetCount();
+                        cInfo.QueryManager.TurnQueryOn(QueryViewFlags.Addresses);
                     }
                     catch (Exception aex)
                     {
@@ -528,7 +524,7 @@ namespace evbeTia
                     string cjwtid = GetJWTUser(Clipboard.GetText());
                     // The token's external ID must equal the registered company key. This keeps a
                     // key issued for another company from being stored.
-                    if (GetJWTUser(Clipboard.GetText()) == OSLib.CompanyKey)
+                    if (cjwtid == OSLib.CompanyKey)
                     {
                         OSLib.ApiToken = Clipboard.GetText();
                         OptiUserInfo = OSLib.GetUserInfo();
@@ -703,40 +699,30 @@ namespace evbeTia
                                         [osc_create_date][date] NULL) ON[PRIMARY]";
                     oSB.ExecuteNonQuery();
                     bulkCopy.DestinationTableName = "dbo.OptiServerChangeTemp";
-                    try
-                    {
-                        bulkCopy.WriteToServer(dtOSB);
-                        // Only IDs not yet present are inserted. Existing rows keep their
-                        // osc_check, which is what separates "new" from "already seen". A
-                        // duplicate ID within one server list would hit the primary key; such an
-                        // error goes on to the caller instead of leaving the counts at zero.
-                        oSB.CommandText = @"INSERT INTO [dbo].[OptiServerChange]
+                    bulkCopy.WriteToServer(dtOSB);
+                    // Only IDs not yet present are inserted. Existing rows keep their
+                    // osc_check, which is what separates "new" from "already seen". A
+                    // duplicate ID within one server list would hit the primary key; such an
+                    // error goes on to the caller instead of leaving the counts at zero.
+                    oSB.CommandText = @"INSERT INTO [dbo].[OptiServerChange]
                                             SELECT a.* from [dbo].[OptiServerChangeTemp] a
                                             LEFT OUTER JOIN [dbo].[OptiServerChange] b on a.osc_osid = b.osc_osid
                                             where b.osc_osid is null";
-                        oSB.ExecuteNonQuery();
-                        // The counts use DISTINCT OptiServer IDs, so several addresses sharing one
-                        // ID count once. The ID tables below list every matching address row.
-                        oSB.CommandText = @"select count(*) from (SELECT distinct a.osc_osid from [dbo].[OptiServerChange] a
+                    oSB.ExecuteNonQuery();
+                    // The counts use DISTINCT OptiServer IDs, so several addresses sharing one
+                    // ID count once. The ID tables below list every matching address row.
+                    oSB.CommandText = @"select count(*) from (SELECT distinct a.osc_osid from [dbo].[OptiServerChange] a
                                             INNER JOIN [dbo].[ADDRESSES] b on a.osc_osid = b." + QuoteIdentifier(OSLib.CobraOSID) + @") x";
-                        CountALL = (Int32)oSB.ExecuteScalar();
-                        oSB.CommandText = @"select count(*) from (SELECT distinct a.osc_osid from [dbo].[OptiServerChange] a
+                    CountALL = (Int32)oSB.ExecuteScalar();
+                    oSB.CommandText = @"select count(*) from (SELECT distinct a.osc_osid from [dbo].[OptiServerChange] a
                                             INNER JOIN [dbo].[ADDRESSES] b on a.osc_osid = b." + QuoteIdentifier(OSLib.CobraOSID) + @" where a.osc_check = 0) x";
-                        CountNEW = (Int32)oSB.ExecuteScalar();
-                        oSB.CommandText = @"SELECT b.ID from [dbo].[OptiServerChange] a
+                    CountNEW = (Int32)oSB.ExecuteScalar();
+                    oSB.CommandText = @"SELECT b.ID from [dbo].[OptiServerChange] a
                                             INNER JOIN [dbo].[ADDRESSES] b on a.osc_osid = b." + QuoteIdentifier(OSLib.CobraOSID) + @" where a.osc_check = 0";
-                        SqlDataAdapter  tmA1 = new SqlDataAdapter(oSB);
-                        tmA1.Fill(dtNEW);
-                        oSB.CommandText = @"SELECT b.ID from [dbo].[OptiServerChange] a
+                    new SqlDataAdapter(oSB).Fill(dtNEW);
+                    oSB.CommandText = @"SELECT b.ID from [dbo].[OptiServerChange] a
                                             INNER JOIN [dbo].[ADDRESSES] b on a.osc_osid = b." + QuoteIdentifier(OSLib.CobraOSID);
-                        SqlDataAdapter tmA2 = new SqlDataAdapter(oSB);
-                        tmA2.Fill(dtALL);
-                    }
-                    catch (Exception expM)
-                    {
-                        string sMes = expM.Message;
-                        throw;
-                    }
+                    new SqlDataAdapter(oSB).Fill(dtALL);
                 }
             }
         }
