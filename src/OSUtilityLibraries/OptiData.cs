@@ -537,7 +537,7 @@ namespace OSUtilityLibraries
             List<string> dupCheckValues = new List<string>();
 
             string dupCheckKriterium = "";
-            string HouseNo = "";
+            string StreetLog = "";
 
             string val;
 
@@ -624,13 +624,13 @@ namespace OSUtilityLibraries
                                 // pattern.
                                 if (mapping.F_OSLog == "Street")
                                 {
-                                    HouseNo = mapping.F_cobraLog;
+                                    StreetLog = mapping.F_cobraLog;
                                 }
 
                                 // Appends to the last value instead of adding a new one. With
                                 // "Hauptstr" and "12" the pattern becomes "Hauptstr%12%". This
                                 // relies on the street mapping coming earlier in the list.
-                                if (mapping.F_OSLog == "HouseNo" && HouseNo == mapping.F_cobraLog)
+                                if (mapping.F_OSLog == "HouseNo" && StreetLog == mapping.F_cobraLog)
                                 {
                                     dupCheckValues[dupCheckValues.Count - 1] += val + "%";
                                     continue;
@@ -661,7 +661,7 @@ namespace OSUtilityLibraries
                 // Only address-table fields from the plugin configuration that have a mapped,
                 // non-empty value become lookup parameters. A target field mapped twice would
                 // throw on Dictionary.Add.
-                Dictionary<string, object> paramaters = new Dictionary<string, object>();
+                Dictionary<string, object> parameters = new Dictionary<string, object>();
 
                 foreach (var k in dupConfig)
                 {
@@ -678,7 +678,7 @@ namespace OSUtilityLibraries
                                     val = propOS.GetValue(this) == null ? "" : propOS.GetValue(this).ToString();
                                     if (val != "")
                                     {
-                                        paramaters.Add(mapping.F_cobraLog, val);
+                                        parameters.Add(mapping.F_cobraLog, val);
                                     }
                                 }
                             }
@@ -689,7 +689,7 @@ namespace OSUtilityLibraries
 
                 // Blocks on the asynchronous lookup through Result. The first returned ID is taken
                 // as the duplicate address.
-                var result = this.dupPlugin.GetDuplicatesAsync(2, paramaters);
+                var result = this.dupPlugin.GetDuplicatesAsync(2, parameters);
 
                 if (result.Result.Count > 0)
                 {
@@ -737,7 +737,7 @@ namespace OSUtilityLibraries
         /// </summary>
         public bool IsAddressBlackListed(OSSettings osSettings)
         {
-            string HouseNo = "";
+            string StreetValue = "";
 
             string val;
             string StreetLog = "";
@@ -749,7 +749,7 @@ namespace OSUtilityLibraries
                 Cobra.Common.PersonalData.Interfaces.IPersonalDataController PersonalDataController = CobraMain.Container.ResolveType<Cobra.Common.PersonalData.Interfaces.IPersonalDataController>();
 
                 IEnumerable<string> blacklistfields = PersonalDataController.BlacklistController.BlackListFields;
-                Dictionary<string, object> paramaters = new Dictionary<string, object>();
+                Dictionary<string, object> parameters = new Dictionary<string, object>();
 
                 foreach (String s in blacklistfields)
                 {
@@ -769,18 +769,18 @@ namespace OSUtilityLibraries
                                     if (mapping.F_OSLog == "Street")
                                     {
                                         StreetLog = mapping.F_cobraLog;
-                                        HouseNo = val;
+                                        StreetValue = val;
                                     }
                                     else if (mapping.F_OSLog == "HouseNo" && StreetLog == mapping.F_cobraLog)
                                     {
-                                        HouseNo = HouseNo + " " + val;
+                                        StreetValue = StreetValue + " " + val;
                                         break;
                                     }
                                     else
                                     {
                                         // The break stops at the first matching mapping, so each
                                         // blacklist field gets at most one value.
-                                        paramaters.Add(s, val);
+                                        parameters.Add(s, val);
                                         break;
                                     }
                                 }
@@ -791,12 +791,12 @@ namespace OSUtilityLibraries
 
                 // Added once at the end because the house number may arrive after the street in
                 // the mapping list.
-                if (HouseNo != "")
+                if (StreetValue != "")
                 {
-                    paramaters.Add(StreetLog, HouseNo);
+                    parameters.Add(StreetLog, StreetValue);
                 }
 
-                isBlacklisted = PersonalDataController.BlacklistController.IsBlacklisted(paramaters);
+                isBlacklisted = PersonalDataController.BlacklistController.IsBlacklisted(parameters);
             }
 
             if (isBlacklisted == true)
@@ -816,7 +816,7 @@ namespace OSUtilityLibraries
         {
             UnitOfWork uw = CobraMain.UnitOfWorkProvider.DefaultUnitOfWork;
 
-            string Hausnr = "";
+            string StreetLog = "";
 
             // Duplicate and blacklist checks must run before this, because they set AdrID.
             if (this.AdrID == 0)
@@ -832,19 +832,20 @@ namespace OSUtilityLibraries
                 }
 
                 // Mapping order matters. The "Straße" entry must come before "Haus-Nr." so that
-                // Hausnr already holds the street's target field when the house number is written.
+                // StreetLog already holds the street's target field when the house number is
+                // written.
                 foreach (OSImpMappingData mapping in osSettings.Mapping)
                 {
                     if (mapping.F_OS == "Straße")
                     {
-                        Hausnr = mapping.F_cobraLog;
+                        StreetLog = mapping.F_cobraLog;
                         company.SetMemberValue(mapping.F_cobraLog, this.Street);
                     }
                     else if (mapping.F_OS == "Haus-Nr.")
                     {
                         // When street and house number map to the same field, the combined value
                         // is written, so that field gets "Hauptstr 12" rather than just "12".
-                        if (mapping.F_cobraLog == Hausnr)
+                        if (mapping.F_cobraLog == StreetLog)
                         {
                             company.SetMemberValue(mapping.F_cobraLog, this.Street + " " + this.HouseNo);
                         }
@@ -920,12 +921,12 @@ namespace OSUtilityLibraries
                         {
                             if (mapping.F_OS == "Straße")
                             {
-                                Hausnr = mapping.F_cobraLog;
+                                StreetLog = mapping.F_cobraLog;
                                 person.SetMemberValue(mapping.F_cobraLog, this.Street);
                             }
                             else if (mapping.F_OS == "Haus-Nr.")
                             {
-                                if (mapping.F_cobraLog == Hausnr)
+                                if (mapping.F_cobraLog == StreetLog)
                                 {
                                     person.SetMemberValue(mapping.F_cobraLog, this.Street + " " + this.HouseNo);
                                 }

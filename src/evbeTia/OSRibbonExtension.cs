@@ -454,8 +454,8 @@ namespace evbeTia
                             // Emptying the query table replaces the current query result instead
                             // of adding to it. The table name is bracket-quoted for the TRUNCATE.
                             // The bulk-copy destination takes the plain name.
-                            SqlCommand TruncADRESSES = new SqlCommand("truncate table dbo." + QuoteIdentifier(cInfo.QueryTableName), destinationConnection);
-                            TruncADRESSES.ExecuteNonQuery();
+                            SqlCommand command = new SqlCommand("truncate table dbo." + QuoteIdentifier(cInfo.QueryTableName), destinationConnection);
+                            command.ExecuteNonQuery();
                             bulkCopy.DestinationTableName = "dbo."+ cInfo.QueryTableName;
                             try
                             {
@@ -466,8 +466,8 @@ namespace evbeTia
                                 // Every known change is marked as seen only after the copy
                                 // succeeded. The next run's "new" count therefore covers only
                                 // entries that arrived since.
-                                TruncADRESSES.CommandText = "update dbo.OptiServerChange set osc_check = 1";
-                                TruncADRESSES.ExecuteNonQuery();
+                                command.CommandText = "update dbo.OptiServerChange set osc_check = 1";
+                                command.ExecuteNonQuery();
                             }
                             catch (Exception)
                             {
@@ -572,12 +572,12 @@ namespace evbeTia
         /// </summary>
         public void ExecOptiReg()
         {
-            FormOSRegister ppi = new FormOSRegister();
-            ppi.ShowDialog();
-            if (ppi.ReturnUserID != "")
+            FormOSRegister dlg = new FormOSRegister();
+            dlg.ShowDialog();
+            if (dlg.ReturnUserID != "")
             {
                 Cursor.Current = System.Windows.Forms.Cursors.WaitCursor;
-                OSLib.CompanyKey = ppi.ReturnUserID;
+                OSLib.CompanyKey = dlg.ReturnUserID;
                 OSLib.ClientKey = "";
                 SetOSActivation(0);
                 GetOSActivation();
